@@ -1,0 +1,18 @@
+using CommClass;
+using Types;
+using OtherFunc;
+
+
+namespace HiLevelIO
+{
+	/// <summary>
+	/// These values are set explicitly, so they must stay fixed wherever they are stored or
+	/// compared as numbers.
+	/// </summary>
+	public enum TypeOfConnect : int
+	{
+		TCPIP 			=	2,
+		SyncComm		=	0,
+		AsyncComm		=	1
+	};
+}

@@ -27,7 +27,7 @@ namespace SoundLoader
 		{
 			nComm = "COM1";
 			normalizeLevel = 300;
-			commSpeed = CommClass.COMSpeed.V19200;
+			commSpeed = CommClass.COMSpeed.s19200;
 
 			startDir = System.IO.Directory.GetCurrentDirectory();
 			cfgFileName = startDir + "\\SoundLoader.cfg";
@@ -70,8 +70,8 @@ namespace SoundLoader
 								{
 									// Only the two speeds the dialog offers are taken. Any other
 									// number leaves the default speed in place.
-									if ((Convert.ToUInt16(S.Substring(10,5)) == (ushort)CommClass.COMSpeed.V19200) ||
-										(Convert.ToUInt16(S.Substring(10,5)) == (ushort)CommClass.COMSpeed.V33600))
+									if ((Convert.ToUInt16(S.Substring(10,5)) == (ushort)CommClass.COMSpeed.s19200) ||
+										(Convert.ToUInt16(S.Substring(10,5)) == (ushort)CommClass.COMSpeed.s33600))
 									{
 										commSpeed = (CommClass.COMSpeed)Convert.ToInt32(S.Substring(10,5));
 									}
@@ -614,8 +614,8 @@ namespace SoundLoader
 			switch (options.commSpeed) 
 			{
 				// The combo index must follow the item order "19200", "33600".
-				case CommClass.COMSpeed.V19200: { this.commSpeedComboBox.SelectedIndex = 0; break;}
-				case CommClass.COMSpeed.V33600: { this.commSpeedComboBox.SelectedIndex = 1; break;}
+				case CommClass.COMSpeed.s19200: { this.commSpeedComboBox.SelectedIndex = 0; break;}
+				case CommClass.COMSpeed.s33600: { this.commSpeedComboBox.SelectedIndex = 1; break;}
 				default : break;
 			}
 		}

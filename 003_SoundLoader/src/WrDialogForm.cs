@@ -310,7 +310,7 @@ namespace SoundLoader
 			hiLevelIO			= new HiLevelIO.CHiLevelIO();
 			// Open returns an empty string on success and an error text otherwise. Every exit path
 			// after this point must call Close.
-			string					rz = hiLevelIO.Open(options.nComm, HiLevelIO.TypeOfConnect.RS232, options.commSpeed);
+			string					rz = hiLevelIO.Open(options.nComm, HiLevelIO.TypeOfConnect.AsyncComm, options.commSpeed);
 			if (rz != "")  {
 				MessageBox.Show("" + rz, "", MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return;

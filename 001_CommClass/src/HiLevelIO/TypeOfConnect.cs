@@ -1,6 +1,5 @@
 using CommClass;
 using Types;
-using OtherFunc;
 
 
 namespace HiLevelIO

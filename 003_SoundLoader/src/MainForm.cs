@@ -523,6 +523,7 @@ namespace SoundLoader
 			this.menuItem10.Index = 10;
 			this.menuItem10.Shortcut = System.Windows.Forms.Shortcut.AltF4;
 			this.menuItem10.Text = "Выход";
+			this.menuItem10.Click += new System.EventHandler(this.menuItem10_Click);
 			// 
 			// menuItem18
 			// 
@@ -1320,6 +1321,11 @@ namespace SoundLoader
         fi.Delete();
       TRecoveryFormsParam rfp = new TRecoveryFormsParam(options, this);
       rfp.SaveParam();
+    }
+
+    private void menuItem10_Click(object sender, System.EventArgs e)
+    {
+      Close();
     }
 
     private void menuItem2_Click(object sender, System.EventArgs e)

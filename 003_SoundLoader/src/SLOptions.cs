@@ -150,7 +150,7 @@ namespace SoundLoader
 			{
 				StreamWriter SW=new StreamWriter(cfgFileName,false);
 				SW.WriteLine("Comm=" + nComm);
-				SW.WriteLine("CommSpeed=" + commSpeed);
+				SW.WriteLine("CommSpeed=" + (int)commSpeed);
 				string lvl = Convert.ToString(normalizeLevel);
 				// Pads to four digits so the line stays 19 chars long and the parser's length
 				// check still matches. For example, 300 becomes "0300".

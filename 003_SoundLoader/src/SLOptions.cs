@@ -654,7 +654,7 @@ namespace SoundLoader
 
 		public TRecoveryFormsParam(TOptions options,System.Windows.Forms.Form form)
 		{
-			fName_=options.startDir+form.Name;
+			fName_=options.startDir+"\\"+form.Name;
 			this.form=form;
 		}
 

@@ -691,6 +691,8 @@ namespace SoundLoader
 				form.Left=(int) Convert.ToInt16(SR.ReadLine());
 				form.Width=(int) Convert.ToInt16(SR.ReadLine());
 				form.Height=(int) Convert.ToInt16(SR.ReadLine());
+				// The saved place stands, where the start position would otherwise be applied after Load.
+				form.StartPosition=FormStartPosition.Manual;
 				SR.Close();
 			}
 			catch(Exception E)  

@@ -16,7 +16,7 @@ stubs/ats: stubs/ats.c
 	gcc -O2 -Wall -o $@ $<
 
 test: build
-	xvfb-run -a mono $(RUNNER) tests/bin/Debug/net48/Tests.dll -parallel none
+	xvfb-run -a mono $(RUNNER) tests/bin/Debug/net48/Tests.dll -parallel none -noshadow
 
 start: build
 	cd $(OUT) && { $(CURDIR)/stubs/ats COM2 & ATS=$$!; mono SoundLoader.exe; kill $$ATS; }

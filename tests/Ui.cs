@@ -30,7 +30,12 @@ namespace Tests
 			thread.SetApartmentState(ApartmentState.STA);
 			thread.Start();
 			if (!thread.Join(seconds * 1000))
+			{
+				// Ends the hung thread, so that its dialogs stop answering those of later tests.
+				thread.Abort();
+				thread.Join(5000);
 				throw new TimeoutException("The forms did not finish within " + seconds + " s.");
+			}
 			if (error != null)
 				ExceptionDispatchInfo.Capture(error is TargetInvocationException ? error.InnerException : error).Throw();
 		}
@@ -121,7 +126,8 @@ namespace Tests
 		public readonly List<string> Messages = new List<string>();
 		readonly Queue<string> files;
 		readonly Action<Form> onForm;
-		readonly HashSet<Form> open = new HashSet<Form>();
+		readonly HashSet<Form> pending = new HashSet<Form>();
+		Exception error;
 		readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
 
 		public Dialogs(Action<Form> onForm, params string[] files)
@@ -139,10 +145,9 @@ namespace Tests
 
 		void Tick(object sender, EventArgs e)
 		{
-			open.RemoveWhere(f => f.IsDisposed || !f.Visible);
 			foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
 			{
-				if (!f.Visible || !f.Modal || !open.Add(f))
+				if (!f.Visible || !f.Modal || pending.Contains(f))
 					continue;
 				if (f.GetType().Name == "MessageBoxForm")
 				{
@@ -160,14 +165,25 @@ namespace Tests
 					// Later, from the dialog's own loop: a timer does not tick again while its
 					// handler runs, and onForm may open more dialogs.
 					Form form = f;
-					f.BeginInvoke((Action)(() => onForm(form)));
+					pending.Add(form);
+					f.BeginInvoke((Action)(() =>
+					{
+						try { onForm(form); }
+						catch (Exception ex) { error = ex; form.Close(); }
+						pending.Remove(form);
+					}));
 				}
 			}
 		}
 
+		/// <summary>
+		/// Stops answering; what onForm threw is thrown here.
+		/// </summary>
 		public void Dispose()
 		{
 			timer.Dispose();
+			if (error != null)
+				ExceptionDispatchInfo.Capture(error).Throw();
 		}
 	}
 }

@@ -11,6 +11,7 @@
 #include <fcntl.h>
 #include <poll.h>
 #include <stdint.h>
+#include <sys/file.h>
 #include <sys/ioctl.h>
 #include <time.h>
 #include <unistd.h>
@@ -60,6 +61,11 @@ int CreateFile(const char *name, unsigned int access, int share, int security, i
 	if (fd < 0)
 		return -1;
 	if (fd >= MAX_HANDLES) {
+		close(fd);
+		return -1;
+	}
+	/* Share mode 0 is exclusive: the port cannot be opened again while this handle holds it. */
+	if (share == 0 && flock(fd, LOCK_EX | LOCK_NB) != 0) {
 		close(fd);
 		return -1;
 	}

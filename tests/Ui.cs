@@ -17,6 +17,8 @@ namespace Tests
 	static class Ui
 	{
 		const BindingFlags Members = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+		// The working folder of the running test, removed when it ends.
+		static string folder;
 
 		public static void Run(Action body, int seconds = 60)
 		{
@@ -36,6 +38,12 @@ namespace Tests
 				thread.Join(5000);
 				throw new TimeoutException("The forms did not finish within " + seconds + " s.");
 			}
+			if (folder != null)
+			{
+				Directory.SetCurrentDirectory(Path.GetTempPath());
+				Directory.Delete(folder, true);
+				folder = null;
+			}
 			if (error != null)
 				ExceptionDispatchInfo.Capture(error is TargetInvocationException ? error.InnerException : error).Throw();
 		}
@@ -48,6 +56,7 @@ namespace Tests
 			string dir = Path.Combine(Path.GetTempPath(), "soundloader-test-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(dir);
 			Directory.SetCurrentDirectory(dir);
+			folder = dir;
 			if (cfg.Length > 0)
 				File.WriteAllLines("SoundLoader.cfg", cfg);
 			return dir;

@@ -67,11 +67,6 @@ namespace Tests
 			return (T)Field(o.GetType(), name).GetValue(o);
 		}
 
-		public static void Set(object o, string name, object value)
-		{
-			Field(o.GetType(), name).SetValue(o, value);
-		}
-
 		public static object Call(object o, string name, params object[] args)
 		{
 			try

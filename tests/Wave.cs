@@ -44,7 +44,7 @@ namespace Tests
 
 		/// <summary>
 		/// The header fields of a saved file: RIFF size, fmt size, format, channels, rate,
-		/// bytes a second, block align, bits, and the data chunk's size; samples holds its bytes.
+		/// bytes a second, block align, bits, and the data chunk's size; data holds its bytes.
 		/// </summary>
 		public static uint[] ReadHeader(string path, out byte[] data)
 		{

@@ -77,7 +77,8 @@ static void reply(unsigned code1, unsigned code2, const unsigned char *data, siz
 	put16(frame, code1);
 	put16(frame + 2, code2);
 	put16(frame + 4, len);
-	memcpy(frame + 6, data, len);
+	if (len)
+		memcpy(frame + 6, data, len);
 	while (done < total) {
 		ssize_t n = write(line, frame + done, total - done);
 		if (n < 0 && errno == EINTR)

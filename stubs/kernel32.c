@@ -156,7 +156,8 @@ static long long now_ms(void)
 }
 
 /* Returns when count bytes have come, or when the total read time-out has passed, with the
- * number that came. A total of 0 waits without limit, as on Windows. */
+ * number that came. A total of 0 waits without limit, as on Windows. A line that reports an
+ * error, such as one whose other end has gone, fails. */
 BOOL ReadFile(int h, unsigned char *buf, int count, int *read_count, int overlapped)
 {
 	long long total, deadline;
@@ -180,7 +181,11 @@ BOOL ReadFile(int h, unsigned char *buf, int count, int *read_count, int overlap
 		n = read(h, buf + got, count - got);
 		if (n < 0 && errno == EINTR)
 			continue;
-		if (n <= 0)
+		if (n < 0) {
+			*read_count = got;
+			return 0;
+		}
+		if (n == 0)
 			break;
 		got += n;
 	}

@@ -38,9 +38,11 @@ namespace Tests
 		}
 
 		[Fact]
-		public void Initialize_refuses_a_wrong_port_name_and_long_time_outs()
+		public void Initialize_takes_the_speed_and_refuses_a_wrong_port_name_and_long_time_outs()
 		{
 			TCommClass port = new TCommClass();
+			port.Initialize("COM2", COMSpeed.s28800, Parity.None, ByteSize.sz8, StopBits.One, 100, 100);
+			Assert.Equal(28800, port.baudRate);
 			Exception e = Assert.Throws<Exception>(() => port.Initialize("COM9", COMSpeed.s19200, Parity.None, ByteSize.sz8, StopBits.One, 100, 100));
 			Assert.Contains("Неправильное имя СОМ-порта", e.Message);
 			e = Assert.Throws<Exception>(() => port.Initialize("COM2", COMSpeed.s19200, Parity.None, ByteSize.sz8, StopBits.One, 2000, 100));
@@ -48,7 +50,7 @@ namespace Tests
 		}
 
 		[Fact]
-		public void A_request_frame_gets_the_exchange_status()
+		public void A_request_frame_gets_the_exchange_status_and_a_closed_port_refuses_reads()
 		{
 			WithExchange(() =>
 			{
@@ -58,6 +60,22 @@ namespace Tests
 				port.CloseComm();
 				Assert.Equal(new byte[] { 0x82, 0x10, 0, 0, 12, 0, 1, 0 }, reply.Take(8));
 				Assert.Equal(18, reply.Length);
+				Assert.Throws<ApplicationException>(() => port.Read());
+			});
+		}
+
+		[Fact]
+		public void Open_that_the_line_refuses_leaves_the_port_closed()
+		{
+			Ui.Run(() =>
+			{
+				// A plain file is no serial line, so its settings cannot be applied.
+				Ui.NewFolder();
+				File.WriteAllText("COM3", "");
+				TCommClass port = new TCommClass();
+				port.Initialize("COM3", COMSpeed.s19200, Parity.None, ByteSize.sz8, StopBits.One, 100, 100);
+				Assert.Throws<ApplicationException>(() => port.Open(Kiddy.Yes));
+				Assert.Throws<ApplicationException>(() => port.Read());
 			});
 		}
 

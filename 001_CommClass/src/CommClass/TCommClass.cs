@@ -9,7 +9,7 @@ namespace CommClass
 		s19200 = 19200,
 		s24000 = 24000,
 		s26400 = 26400,
-		s28800 = 28000,
+		s28800 = 28800,
 		s31200 = 31200,
 		s33600 = 33600
 		
@@ -269,9 +269,14 @@ namespace CommClass
 					dcb.ByteSize = byteSize;
 					dcb.StopBits = stopBits;
 					
+					// A refused state closes the handle again, so the port is not left locked.
 					if ( SetCommState ( hComm, ref dcb ) == false )
+					{
+						CloseHandle ( hComm );
+						hComm = INVALID_HANDLE_VALUE;
 						throw new ApplicationException(" : TCommClass->Open - Comm"+
 								" Port Can Not Be Opened : ");
+					}
 
 
 					// Once the state is applied, RTS is dropped and DTR raised, leaving the lines
@@ -293,6 +298,7 @@ namespace CommClass
 						try
 						{
 							CloseHandle ( hComm );
+							hComm = INVALID_HANDLE_VALUE;
 							Opened = false;
 						}
 						catch (Exception e)
@@ -307,18 +313,21 @@ namespace CommClass
 		public byte[] Read()
 		{
 				// A single call returns at most 2048 bytes. The result has exactly as many bytes
-				// as arrived, so it is empty when the read timed out with nothing received.
+				// as arrived, so it is empty when the read timed out with nothing received; a
+				// failed read throws.
 				byte[] lpBuf = new 	Byte[2048];
 				byte[] retBuf;
 				int nReadBytes=0;
 				if (hComm != INVALID_HANDLE_VALUE)
 				{
 						{
-							ReadFile(	hComm, 
+							if (!ReadFile(	hComm, 
 										lpBuf, 
 										2048, 
 										ref	nReadBytes, 
-										0);
+										0))
+								throw new ApplicationException(" : TCommClass.Read - Comm "+
+										"Port Read Failed : ");
 						}
 				}
 				else
@@ -346,11 +355,12 @@ namespace CommClass
 				{
 						do
 						{
-								ReadFile(	hComm, 
+								if (!ReadFile(	hComm, 
 											lpBuf, 
 											1, 
 											ref	nReadBytes, 
-											0);
+											0))
+										throw new Exception(" : GetByte(int) - read failed : ");
 								if (nReadBytes == 1)
 										return lpBuf[0];
 								else
@@ -395,11 +405,14 @@ namespace CommClass
 				
 				if(hComm != INVALID_HANDLE_VALUE)
 				{
-						WriteFile(	hComm,
+						// A failed or timed-out write that sent fewer bytes throws.
+						if (!WriteFile(	hComm,
 									WriteBytes,
 									WriteBytes.Length,
 									ref q,
-									0 );
+									0 ) || q != WriteBytes.Length)
+								throw new Exception(" : TCommPort.Write message : "+
+										"not all bytes were sent : ");
 				}
 				else
 						throw new Exception(" : TCommPort.Write message : "+

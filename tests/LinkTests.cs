@@ -166,11 +166,12 @@ namespace Tests
 				using (Dialogs d = new Dialogs(Burn(labels), wav))
 				{
 					MainForm form = MainFormTests.Open(true);
+					byte[] sent = PairsSwapped(Ui.Get<ArrayList>(form, "aLawArr"));
 					Ui.Click(form, "menuItem8");
 					Ui.Click(form, "menuItem8");
 					Assert.Equal(new[] { Finished, Finished }, d.Messages);
 					Assert.Equal(new[] { "Идет стирание старого звукового фрагмента.", "" }, labels.Distinct());
-					Assert.Equal(24000, new FileInfo("COM2.fragment").Length);
+					Assert.Equal(sent, File.ReadAllBytes("COM2.fragment"));
 					form.Close();
 				}
 			}, Com2);

@@ -100,13 +100,15 @@ namespace Tests
 		[InlineData("RIFX", 1, 8000u, 1, "Неправильный формат заголовка WAV-файла(RIFF).")]
 		[InlineData("RIFF", 6, 8000u, 1, "Неправильный формат заголовка WAV-файла(type).")]
 		[InlineData("RIFF", 1, 16000u, 1, "Неправильный формат заголовка WAV-файла(freg).")]
+		[InlineData("RIFF", 1, 8000u, 1, "Неправильный формат заголовка WAV-файла(bits).", 8)]
 		[InlineData("RIFF", 1, 8000u, 64, "Длительность фрагмента более 64-х секунд, файл не будет загружен.")]
-		public void Open_refuses_a_file_it_cannot_take(string riff, ushort format, uint rate, int seconds, string message)
+		public void Open_refuses_a_file_it_cannot_take(string riff, ushort format, uint rate, int seconds, string message,
+				ushort bits = 16)
 		{
 			Ui.Run(() =>
 			{
 				Ui.NewFolder(Cfg);
-				string wav = Wave.Write("bad.wav", new short[seconds * 8000], riff, format, rate);
+				string wav = Wave.Write("bad.wav", new short[seconds * 8000], riff, format, rate, bits);
 				using (Dialogs d = new Dialogs(wav))
 				{
 					MainForm form = Open(false);
@@ -156,6 +158,25 @@ namespace Tests
 					Assert.Contains("  RIFF, A-law, 8 bit, 8 kHz, MONO, коэфф. нормализации - 300", Lines(form));
 					Assert.Equal(300, Rms(Ui.Get<ArrayList>(form, "pcmNormalArr")), 0);
 					Assert.Equal(16000, Ui.Get<ArrayList>(form, "aLawArr").Count);
+					form.Close();
+				}
+			});
+		}
+
+		[Fact]
+		public void Compress_of_a_silent_file_says_it_cannot_and_leaves_the_window_usable()
+		{
+			Ui.Run(() =>
+			{
+				Ui.NewFolder(Cfg);
+				string wav = Wave.Write("silent.wav", new short[8000]);
+				using (Dialogs d = new Dialogs(wav))
+				{
+					MainForm form = Open(true);
+					Assert.StartsWith("Файл не удалось нормализовать: ", d.Messages.Single());
+					Assert.Empty(Ui.Get<ArrayList>(form, "pcmNormalArr"));
+					Assert.Empty(Ui.Get<ArrayList>(form, "aLawArr"));
+					Assert.True(form.Enabled);
 					form.Close();
 				}
 			});

@@ -40,7 +40,7 @@ namespace Tests
 						}
 					}
 					Assert.Equal(new[] {
-						"PlaySound: aLawFile.tmp, format 6, 1 channel(s), 8000 Hz, 8 bits, 16000 samples, looping",
+						"PlaySound: " + Path.GetFullPath("aLawFile.tmp") + ", format 6, 1 channel(s), 8000 Hz, 8 bits, 16000 samples, looping",
 						"PlaySound: playback stopped" }, File.ReadAllLines("stderr.txt"));
 					Assert.Contains("Слушаем файл " + wav, MainFormTests.Lines(form));
 					Assert.Contains("Проигрывание файла " + wav + " остановлено", MainFormTests.Lines(form));

@@ -89,17 +89,18 @@ namespace Tests
 		}
 
 		[Fact]
-		public void Settings_without_a_port_say_so()
+		public void Settings_without_a_port_say_so_and_Apply_keeps_the_speed()
 		{
 			Ui.Run(() =>
 			{
 				Ui.NewFolder(MainFormTests.Cfg);
-				using (Dialogs d = new Dialogs(f => Ui.Get<Button>(f, "cancelButton").PerformClick()))
+				using (Dialogs d = new Dialogs(f => Ui.Get<Button>(f, "okButton").PerformClick()))
 				{
 					MainForm form = new MainForm();
 					form.Show();
 					Ui.Click(form, "menuItem20");
 					Assert.Equal(new[] { "У Вас нет ни одного доступного СОМ-порта" }, d.Messages);
+					Assert.Equal(MainFormTests.Cfg, File.ReadAllLines("SoundLoader.cfg"));
 					form.Close();
 				}
 			});

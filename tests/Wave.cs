@@ -20,7 +20,7 @@ namespace Tests
 		}
 
 		public static string Write(string path, short[] samples, string riff = "RIFF", ushort format = 1,
-				uint rate = 8000)
+				uint rate = 8000, ushort bits = 16)
 		{
 			using (BinaryWriter w = new BinaryWriter(File.Create(path)))
 			{
@@ -33,7 +33,7 @@ namespace Tests
 				w.Write(rate);
 				w.Write(rate * 2);
 				w.Write((ushort)2);
-				w.Write((ushort)16);
+				w.Write(bits);
 				w.Write("data".ToCharArray());
 				w.Write((uint)(samples.Length * 2));
 				foreach (short s in samples)

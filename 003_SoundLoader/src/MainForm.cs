@@ -657,7 +657,7 @@ namespace SoundLoader
       byte val=0;
       bool sign=false;
 
-      if(inl < 0) {sign = true; inl = (short) (0-inl);}
+      if(inl < 0) {sign = true; inl = (short) Math.Min(0-inl, short.MaxValue);}
 
       if(inl <= 0x0003F) val = (byte) (inl>>1);
       else if(inl <= 0x0007F) val = (byte) (0x0020 | ((inl >> 2) & 0x000F));
@@ -681,6 +681,7 @@ namespace SoundLoader
       if(openFileDialog1.ShowDialog() == DialogResult.OK)
       {
         wavPCMFileName = openFileDialog1.FileName;
+        FileStream fs = null;
         try
         {
 
@@ -688,7 +689,7 @@ namespace SoundLoader
 
           pcmArr.Clear();
 
-          FileStream fs = new FileStream(wavPCMFileName, FileMode.Open);
+          fs = new FileStream(wavPCMFileName, FileMode.Open, FileAccess.Read);
           BinaryReader br = new BinaryReader(fs);
 
 					// read riff title
@@ -739,6 +740,8 @@ namespace SoundLoader
                         titleWav.waveFormatEx.nAvgBytesPerSec = br.ReadUInt32();
                         titleWav.waveFormatEx.nBlockAlign = br.ReadUInt16();
                         titleWav.waveFormatEx.wBitsPerSample = br.ReadUInt16();
+                        if(titleWav.waveFormatEx.wBitsPerSample != 16)
+							throw (new Exception("Неправильный формат заголовка WAV-файла(bits)."));
                         // A format chunk of 18 bytes carries a cbSize field, and the extra bytes
                         // it counts are skipped. A 16-byte chunk goes straight on to the data
                         // chunk.
@@ -765,8 +768,8 @@ namespace SoundLoader
                         {
                           MessageBox.Show("Длительность фрагмента более 64-х секунд, файл не будет загружен.", "Ошибка",
                                                                      MessageBoxButtons.OK);
-                          // This early return happens before br and fs are closed, and the wait
-                          // window has to be dismissed here.
+                          // The wait window has to be dismissed here; fs is closed by the finally
+                          // below.
                           CloseWaitWindow();
                           return;
                         }
@@ -804,6 +807,11 @@ namespace SoundLoader
         {
           CloseWaitWindow();
           MessageBox.Show(ex.Message);
+        }
+        finally
+        {
+          if(fs != null)
+            fs.Close();
         }
 
         // Prompts collection of the reader and the large temporary lists after a load.
@@ -959,8 +967,19 @@ namespace SoundLoader
       }
       pcmNormalArr.Clear();
       aLawArr.Clear();
-      // Normalization must run before encoding, because aLawArr is built from pcmNormalArr.
-      NormalizeArr();
+      // Normalization must run before encoding, because aLawArr is built from pcmNormalArr. A
+      // silent file, or peaks that the level scales past the 16-bit range, cannot be normalized.
+      try
+      {
+        NormalizeArr();
+      }
+      catch(OverflowException ex)
+      {
+        pcmNormalArr.Clear();
+        CloseWaitWindow();
+        MessageBox.Show("Файл не удалось нормализовать: " + ex.Message);
+        return;
+      }
       for(int i=0; i<pcmNormalArr.Count; i++)
       {
         aLawArr.Add(AnyLin_A((short)pcmNormalArr[i]));
@@ -1023,9 +1042,9 @@ namespace SoundLoader
     {
       if(aLawArr.Count != 0)
       {
-        // The preview goes through a fixed file in the working directory, since PlaySound is given
-        // a file name. It is deleted first so that SaveALawFile can create it.
-        aLawFName = "aLawFile.tmp";
+        // The preview goes through a fixed file in the start folder, since PlaySound is given a
+        // file name. It is deleted first so that SaveALawFile can create it.
+        aLawFName = Path.Combine(options.startDir, "aLawFile.tmp");
         FileInfo fi = new FileInfo(aLawFName);
         if(fi.Exists)
           fi.Delete();
@@ -1113,10 +1132,11 @@ namespace SoundLoader
         if(fi.Exists)
           fi.Delete();
         ShowWaitWindow("Ждите ...");
+        FileStream fs = null;
         try
         {
           // CreateNew throws if the file exists, which is why any existing file is deleted first.
-          FileStream fs = new FileStream(wavNormPCMFileName, FileMode.CreateNew);
+          fs = new FileStream(wavNormPCMFileName, FileMode.CreateNew);
           BinaryWriter bw = new BinaryWriter (fs);
           fs.Seek(0, SeekOrigin.Begin);
 
@@ -1166,6 +1186,9 @@ namespace SoundLoader
         }
         catch(Exception excp)
         {
+          // The file is released; closing may fail again on what could not be written.
+          if(fs != null)
+            try { fs.Close(); } catch(Exception) {}
           CloseWaitWindow();
           MessageBox.Show(excp.Message);
         }
@@ -1180,9 +1203,10 @@ namespace SoundLoader
     private void SaveALawFile()
     {
       ShowWaitWindow("Ждите ...");
+      FileStream fs = null;
       try
       {
-        FileStream fs = new FileStream(aLawFName, FileMode.CreateNew);
+        fs = new FileStream(aLawFName, FileMode.CreateNew);
         BinaryWriter bw = new BinaryWriter (fs);
         fs.Seek(0, SeekOrigin.Begin);
 
@@ -1243,6 +1267,9 @@ namespace SoundLoader
       }
       catch(Exception excp)
       {
+        // The file is released; closing may fail again on what could not be written.
+        if(fs != null)
+          try { fs.Close(); } catch(Exception) {}
         CloseWaitWindow();
         MessageBox.Show(excp.Message);
       }
@@ -1316,7 +1343,7 @@ namespace SoundLoader
     private void MainForm_Closing(object sender, CancelEventArgs e)
     {
       // Removes the preview file left by menuItem12_Click.
-      FileInfo fi = new FileInfo("aLawFile.tmp");
+      FileInfo fi = new FileInfo(Path.Combine(options.startDir, "aLawFile.tmp"));
       if(fi.Exists)
         fi.Delete();
       TRecoveryFormsParam rfp = new TRecoveryFormsParam(options, this);

@@ -161,7 +161,10 @@ namespace SoundLoader
 				SW.WriteLine("NormalizeLevel=" + lvl);
 				SW.Close();
 			}
-			catch(Exception) {}
+			catch(Exception e)
+			{
+				MessageBox.Show(e.Message);
+			}
 		}
 	}
 
@@ -502,8 +505,10 @@ namespace SoundLoader
 				options.nComm = "COM8";
 			}
 
-			// The speed is read back from the combo text, so the combo needs a selected item.
-			options.commSpeed = (CommClass.COMSpeed)Convert.ToInt32(this.commSpeedComboBox.SelectedItem.ToString());
+			// The speed is read back from the combo text. With no port available the combo has no
+			// selected item, and the speed stays as it was.
+			if (this.commSpeedComboBox.SelectedItem != null)
+				options.commSpeed = (CommClass.COMSpeed)Convert.ToInt32(this.commSpeedComboBox.SelectedItem.ToString());
 			options.SaveParam();
 			Close();
 		}
@@ -679,9 +684,10 @@ namespace SoundLoader
 
 		public void LoadParam() 
 		{
+			StreamReader SR=null;
 			try 
 			{
-				StreamReader SR=new StreamReader(fName_);
+				SR=new StreamReader(fName_);
 				string S=SR.ReadLine();
 				if(S=="Normal") form.WindowState=FormWindowState.Normal;
 				if(S=="Maximized") form.WindowState=FormWindowState.Maximized;
@@ -697,6 +703,7 @@ namespace SoundLoader
 			}
 			catch(Exception E)  
 			{
+				if (SR!=null) SR.Close();
 				// A missing file, such as on the first run, is ignored without a message. Any
 				// other error is shown.
 				if (E.Message.IndexOf("Could not find file")==-1)

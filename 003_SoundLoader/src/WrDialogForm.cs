@@ -286,6 +286,9 @@ namespace SoundLoader
 		private void burnButton_Click(object sender, System.EventArgs e)
 		{
 			byte[]				paramArr = new byte[4];
+			// The padding and the byte swap below work on a copy, so the shared array keeps the
+			// compressed order for the next upload, the save and the preview.
+			ArrayList			aLawArr = new ArrayList(this.aLawArr);
 
 			// The type is chosen by matching the visible item text, so renaming the combo entry
 			// would silently select DISA.
@@ -403,7 +406,8 @@ namespace SoundLoader
 								// The exchange is still erasing the old recording. The status is
 								// polled every 500 ms up to MAX_REQUEST_STATUS_NUM times, so 20
 								// polls wait about 10 s. The loop stops early once MC_IDLE comes
-								// back. A failed poll is swallowed and the next attempt is made.
+								// back. A failed poll is swallowed and the next attempt is made;
+								// when no poll finds MC_IDLE, the upload stops.
 								case (ushort)EnMusicCauses.MC_EXECUTING:
 									deleteLabel.Text = "Идет стирание старого звукового фрагмента.";
 									Refresh();
@@ -430,12 +434,12 @@ namespace SoundLoader
 										catch {	// Это штатная загадка механизма - иногда на 200-300мсек происходит обрыв коммуникаций
 											// продолжаем, авось устоится
 										}										
+										requestTimeout++;
 									}
-									// requestTimeout is never changed from 0, so this message is
-									// never shown. When the polls run out without MC_IDLE, sending
-									// simply continues.
-									if (requestTimeout > 29)  {
+									if (requestTimeout == MAX_REQUEST_STATUS_NUM)  {
 										MessageBox.Show("Произошел сбой передачи данных при запросе статуса (MC_EXECUTING). ", "", MessageBoxButtons.OK, MessageBoxIcon.Error);
+										hiLevelIO.Close();
+										return;
 									}
 									break;
 
@@ -601,9 +605,12 @@ namespace SoundLoader
 										catch {	// Это штатная загадка механизма - иногда на 200-300 мсек происходит обрыв коммуникаций
 											// продолжаем, авось устоится
 										}										
+										requestTimeout++;
 									}
-									if (requestTimeout > 29)  {
+									if (requestTimeout == MAX_REQUEST_STATUS_NUM)  {
 										MessageBox.Show("Произошел сбой передачи данных при запросе статуса (MC_EXECUTING). ", "", MessageBoxButtons.OK, MessageBoxIcon.Error);
+										hiLevelIO.Close();
+										return;
 									}
 									break;
 

@@ -137,7 +137,7 @@ namespace Tests
 		static readonly string[] Com2 = { "Comm=COM2", "CommSpeed=33600", "NormalizeLevel=0300" };
 
 		[Fact]
-		public void Upload_sends_the_compressed_fragment_to_the_exchange()
+		public void Upload_sends_the_compressed_fragment_and_a_second_waits_for_the_earlier_to_be_erased()
 		{
 			WithExchange(() =>
 			{
@@ -151,23 +151,7 @@ namespace Tests
 					Assert.Equal(new[] { Finished }, d.Messages);
 					Assert.Equal(sent, File.ReadAllBytes("COM2.fragment"));
 					Assert.Empty(labels);
-					form.Close();
-				}
-			}, Com2);
-		}
 
-		[Fact]
-		public void A_second_upload_waits_for_the_earlier_fragment_to_be_erased()
-		{
-			WithExchange(() =>
-			{
-				string wav = Wave.Write("three.wav", Wave.Tone(3));
-				List<string> labels = new List<string>();
-				using (Dialogs d = new Dialogs(Burn(labels), wav))
-				{
-					MainForm form = MainFormTests.Open(true);
-					byte[] sent = PairsSwapped(Ui.Get<ArrayList>(form, "aLawArr"));
-					Ui.Click(form, "menuItem8");
 					Ui.Click(form, "menuItem8");
 					Assert.Equal(new[] { Finished, Finished }, d.Messages);
 					Assert.Equal(new[] { "Идет стирание старого звукового фрагмента.", "" }, labels.Distinct());

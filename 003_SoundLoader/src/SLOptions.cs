@@ -146,9 +146,10 @@ namespace SoundLoader
 
 		public void SaveParam()
 		{
+			StreamWriter SW=null;
 			try 
 			{
-				StreamWriter SW=new StreamWriter(cfgFileName,false);
+				SW=new StreamWriter(cfgFileName,false);
 				SW.WriteLine("Comm=" + nComm);
 				SW.WriteLine("CommSpeed=" + (int)commSpeed);
 				string lvl = Convert.ToString(normalizeLevel);
@@ -163,6 +164,9 @@ namespace SoundLoader
 			}
 			catch(Exception e)
 			{
+				// The file is released; closing may fail again on what could not be written.
+				if (SW!=null)
+					try { SW.Close(); } catch(Exception) {}
 				MessageBox.Show(e.Message);
 			}
 		}

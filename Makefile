@@ -3,7 +3,7 @@
 # make start  builds, then starts SoundLoader with the exchange stand-in on COM2 beside it
 NUGET_PACKAGES ?= $(HOME)/.nuget/packages
 RUNNER = $(NUGET_PACKAGES)/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
-OUT = 003_SoundLoader/bin/Debug/net48
+OUT = SoundLoader/bin/Debug/net48
 export MONO_IOMAP = all
 
 build: stubs/libkernel32.so stubs/libwinmm.so stubs/ats

@@ -594,7 +594,7 @@ namespace SoundLoader
 			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
 			this.Text = "SoundLoader";
 			this.Closing += new System.ComponentModel.CancelEventHandler(this.MainForm_Closing);
-			this.Load += new System.EventHandler(this.Form1_Load);
+			this.Load += new System.EventHandler(this.MainForm_Load);
 			((System.ComponentModel.ISupportInitialize)(this.atsStatusBarPanel)).EndInit();
 			((System.ComponentModel.ISupportInitialize)(this.plantNumStatusBarPanel)).EndInit();
 			((System.ComponentModel.ISupportInitialize)(this.prgVerStatusBarPanel)).EndInit();
@@ -1016,7 +1016,7 @@ namespace SoundLoader
       mainStatusBar.Panels[3].Width = GetPanelWidth(" "+options.nComm);
     }
 
-    private void Form1_Load(object sender, System.EventArgs e)
+    private void MainForm_Load(object sender, System.EventArgs e)
     {
       this.Text = "SoundLoader ver. " + Application.ProductVersion.Substring(0, Application.ProductVersion.LastIndexOf("."));
 

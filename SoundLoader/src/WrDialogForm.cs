@@ -33,7 +33,7 @@ namespace SoundLoader
 		private System.Windows.Forms.ProgressBar progressBar1;
 		private System.Windows.Forms.Label label2;
 		private System.Windows.Forms.Label deleteLabel;
-		private System.Windows.Forms.ComboBox melodyVariantomboBox;
+		private System.Windows.Forms.ComboBox melodyVariantComboBox;
 		private System.ComponentModel.IContainer components;
 		
 		// MC_EXECUTING - соответствует запросу на статус, выполняемый  штатной микропрограммой
@@ -73,7 +73,7 @@ namespace SoundLoader
 			this.label3 = new System.Windows.Forms.Label();
 			this.progressBar1 = new System.Windows.Forms.ProgressBar();
 			this.label2 = new System.Windows.Forms.Label();
-			this.melodyVariantomboBox = new System.Windows.Forms.ComboBox();
+			this.melodyVariantComboBox = new System.Windows.Forms.ComboBox();
 			this.deleteLabel = new System.Windows.Forms.Label();
 			this.panel1.SuspendLayout();
 			this.SuspendLayout();
@@ -159,11 +159,11 @@ namespace SoundLoader
 			this.label2.TabIndex = 18;
 			this.label2.Text = "Ваиант мелодии: ";
 			// 
-			// melodyVariantomboBox
+			// melodyVariantComboBox
 			// 
-			this.melodyVariantomboBox.DisplayMember = "1";
-			this.melodyVariantomboBox.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
-			this.melodyVariantomboBox.Items.AddRange(new object[] {
+			this.melodyVariantComboBox.DisplayMember = "1";
+			this.melodyVariantComboBox.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
+			this.melodyVariantComboBox.Items.AddRange(new object[] {
 																	  "0",
 																	  "1",
 																	  "2",
@@ -174,11 +174,11 @@ namespace SoundLoader
 																	  "7",
 																	  "8",
 																	  "9"});
-			this.melodyVariantomboBox.Location = new System.Drawing.Point(120, 63);
-			this.melodyVariantomboBox.Name = "melodyVariantomboBox";
-			this.melodyVariantomboBox.Size = new System.Drawing.Size(121, 21);
-			this.melodyVariantomboBox.TabIndex = 19;
-			this.melodyVariantomboBox.ValueMember = "1";
+			this.melodyVariantComboBox.Location = new System.Drawing.Point(120, 63);
+			this.melodyVariantComboBox.Name = "melodyVariantComboBox";
+			this.melodyVariantComboBox.Size = new System.Drawing.Size(121, 21);
+			this.melodyVariantComboBox.TabIndex = 19;
+			this.melodyVariantComboBox.ValueMember = "1";
 			// 
 			// deleteLabel
 			// 
@@ -192,7 +192,7 @@ namespace SoundLoader
 			this.AutoScaleBaseSize = new System.Drawing.Size(5, 13);
 			this.ClientSize = new System.Drawing.Size(314, 170);
 			this.Controls.Add(this.deleteLabel);
-			this.Controls.Add(this.melodyVariantomboBox);
+			this.Controls.Add(this.melodyVariantComboBox);
 			this.Controls.Add(this.label2);
 			this.Controls.Add(this.progressBar1);
 			this.Controls.Add(this.label3);
@@ -263,9 +263,9 @@ namespace SoundLoader
 				FileInfo	fi			= new FileInfo(fileName);
 				label1.Text = "Звуковой файл: " + fi.Name;
 				this.comboBox1.SelectedIndex = 0;
-				melodyVariantomboBox.SelectedIndex = 0;
+				melodyVariantComboBox.SelectedIndex = 0;
 				// The variant is always 0 while the combo box is disabled.
-				melodyVariantomboBox.Enabled = false;
+				melodyVariantComboBox.Enabled = false;
 
 			}
 			catch {
@@ -295,7 +295,7 @@ namespace SoundLoader
 			if (comboBox1.SelectedItem.ToString() == "Музыкальная пауза")  paramArr[2] = (byte)En_MusicTypes.MT_HOLDING;
 			else  paramArr[2] = (byte)En_MusicTypes.MT_DISA;
 
-			if (melodyVariantomboBox.SelectedIndex < 0)  {
+			if (melodyVariantComboBox.SelectedIndex < 0)  {
 				MessageBox.Show("Не указан вариант мелодии.", "", MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return;
 			}
@@ -303,7 +303,7 @@ namespace SoundLoader
 			try {
 				// The selected item is a digit string "0"–"9", which is converted into the variant
 				// byte. Bytes 1 and 3 of the header stay zero.
-				paramArr[0] = Convert.ToByte(melodyVariantomboBox.SelectedItem);
+				paramArr[0] = Convert.ToByte(melodyVariantComboBox.SelectedItem);
 			}
 			catch (Exception ex)  {
 				MessageBox.Show("При обработке варианта мелодии произошла ошибка : " + ex.Message, "", MessageBoxButtons.OK, MessageBoxIcon.Error);

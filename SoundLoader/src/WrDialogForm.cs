@@ -8,6 +8,7 @@ namespace SoundLoader
 	using System.Runtime.InteropServices;
 	using System.IO;
 	using System.Threading;
+	using COMM500;
 
 
 	/// <summary>
@@ -321,10 +322,10 @@ namespace SoundLoader
 
 			// Имитируем задачу, выполняющую ресет потоков загрузки музыкального фрагмента
 			try {
-				// Reading 0x1080 resets the exchange's loading streams and returns its current
+				// Reading MUSIC_RESET_STREAMS resets the exchange's loading streams and returns its current
 				// music status in atsArr. Failure here usually means the exchange is busy or the
 				// link is down.
-				hiLevelIO.ReadTable_500(0x1080, 0);
+				hiLevelIO.ReadTable_500(TCOMM500.MUSIC_RESET_STREAMS_1, TCOMM500.MUSIC_RESET_STREAMS_2);
 			}
 			catch (Exception ex)  {
 				MessageBox.Show("При попытке ресета потоков записи произошла ошибка ( " + ex.Message + "). Вероятно, АТС не готова, попробуйте повторить операцию через 5-6 секунд. А может просто связи нет.", "", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -346,7 +347,7 @@ namespace SoundLoader
 			Marshal.FreeHGlobal(uPtr);
 			// Upload starts only when the status is 1 (MC_IDLE), meaning every board is ready to
 			// receive.
-			if (musicStatus.m_enCause != 1)  {
+			if (musicStatus.m_enCause != (ushort)EnMusicCauses.MC_IDLE)  {
 				MessageBox.Show("Получен некорректный статус (" + ((EnMusicCauses)musicStatus.m_enCause).ToString() + ") т.е. АТС " +
 					"сообщает, что не готова к приему звукового фрагмента: " + 
 					" Повторите попытку через несколько секунд.", "", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -356,7 +357,7 @@ namespace SoundLoader
 
 			// Сюда попадаем только в случае готовности всех плат к приему фрагмента
 			// Начинаем загрузку перепаковать aLawMas и отправить его в память АТС			
-			byte[]				controlArr		= new byte[256 + paramArr.Length];
+			byte[]				controlArr		= new byte[TCOMM500.MUSIC_FRAGMENT_LENGTH + paramArr.Length];
 			Array.Copy(paramArr, 0, controlArr, 0, paramArr.Length);
 
 			int					i;
@@ -368,8 +369,8 @@ namespace SoundLoader
 			progressBar1.Minimum = 0;
 			// One progress step is counted per 256-byte block, rounded up. For example, 600 bytes
 			// gives 3 steps. This is computed before the padding, which can add at most one byte.
-			progressBar1.Maximum = aLawArr.Count/256;
-			if (aLawArr.Count%256 != 0) progressBar1.Maximum++;
+			progressBar1.Maximum = aLawArr.Count/TCOMM500.MUSIC_FRAGMENT_LENGTH;
+			if (aLawArr.Count%TCOMM500.MUSIC_FRAGMENT_LENGTH != 0) progressBar1.Maximum++;
 			progressBar1.Value = 0;
 
 			// Прежде всего при необходимости добьем до конца (до четности)
@@ -387,14 +388,14 @@ namespace SoundLoader
 			// Отправка данных в порцинах по 256 байт данных + заголовок
 			// aLawArr.Count-1 это размер данных в байтах в массиве
 			//
-			if (aLawArr.Count > 256)  {
+			if (aLawArr.Count > TCOMM500.MUSIC_FRAGMENT_LENGTH)  {
 				do {
 					// Every full block sends 256 sample bytes after the 4-byte header in
 					// controlArr, so header bytes 0 (variant) and 2 (music type) go out unchanged
 					// with every block. ToArray copies the whole list on each pass.
-					Array.Copy(aLawArr.ToArray(), pos, controlArr, 4, 256);
+					Array.Copy(aLawArr.ToArray(), pos, controlArr, 4, TCOMM500.MUSIC_FRAGMENT_LENGTH);
 					try {
-						hiLevelIO.WriteTable_500(0x1288, packetNum, controlArr);
+						hiLevelIO.WriteTable_500(TCOMM500.MUSIC_WR_BLOCK, packetNum, controlArr);
 						// An empty reply is taken as acceptance, and the block counts as sent
 						// without checking any status.
 						if (hiLevelIO.atsArr.Length > 0)  {
@@ -417,9 +418,9 @@ namespace SoundLoader
 									for (i = 0; i < MAX_REQUEST_STATUS_NUM; i++)  {
 										Thread.Sleep(500);
 										try {
-											// The status is re-read from table 0x1082 during the
-											// erase wait. The reset request uses 0x1080 instead.
-											hiLevelIO.ReadTable_500(0x1082, 0);
+											// The status is re-read with MUSIC_GET_STATUS during the
+											// erase wait. The reset request uses MUSIC_RESET_STREAMS instead.
+											hiLevelIO.ReadTable_500(TCOMM500.MUSIC_GET_STATUS_1, TCOMM500.MUSIC_GET_STATUS_2);
 											uPtr				= Marshal.AllocHGlobal(hiLevelIO.atsArr.Length);
 											Marshal.Copy(hiLevelIO.atsArr, 0, uPtr, hiLevelIO.atsArr.Length);
 											musicStatus			= (StMusicStatus)Marshal.PtrToStructure(uPtr, typeof(StMusicStatus));
@@ -561,9 +562,9 @@ namespace SoundLoader
 
 					// Отправили очередной 256 байтовый пакет. Модифицируем состояние
 					packetNum ++;
-					pos					+= 256;
+					pos					+= TCOMM500.MUSIC_FRAGMENT_LENGTH;
 
-				} while (pos + 256 <= aLawArr.Count-1);		// Отправляем данные до тех пор, пока остаются непереданные 256 байтные блоки
+				} while (pos + TCOMM500.MUSIC_FRAGMENT_LENGTH <= aLawArr.Count-1);		// Отправляем данные до тех пор, пока остаются непереданные 256 байтные блоки
 
 
 				// Теперь отправляем то, что осталось  
@@ -576,7 +577,7 @@ namespace SoundLoader
 					Array.Copy(aLawArr.ToArray(), pos, controlArr, 4, aLawArr.Count-pos);
 
 					try {
-						hiLevelIO.WriteTable_500(0x1289, packetNum, controlArr);
+						hiLevelIO.WriteTable_500(TCOMM500.MUSIC_CLOSE_STREAM, packetNum, controlArr);
 						if (hiLevelIO.atsArr.Length > 0)  {
 							uPtr				= Marshal.AllocHGlobal(hiLevelIO.atsArr.Length);
 							Marshal.Copy(hiLevelIO.atsArr, 0, uPtr, hiLevelIO.atsArr.Length);
@@ -590,7 +591,7 @@ namespace SoundLoader
 									for (i = 0; i < MAX_REQUEST_STATUS_NUM; i++)  {
 										Thread.Sleep(500);
 										try {
-											hiLevelIO.ReadTable_500(0x1082, 0);
+											hiLevelIO.ReadTable_500(TCOMM500.MUSIC_GET_STATUS_1, TCOMM500.MUSIC_GET_STATUS_2);
 											uPtr				= Marshal.AllocHGlobal(hiLevelIO.atsArr.Length);
 											Marshal.Copy(hiLevelIO.atsArr, 0, uPtr, hiLevelIO.atsArr.Length);
 											musicStatus			= (StMusicStatus)Marshal.PtrToStructure(uPtr, typeof(StMusicStatus));
@@ -728,7 +729,7 @@ namespace SoundLoader
 				try {
 					// A zero-length payload sends only the command and packet number, with no
 					// header.
-					hiLevelIO.WriteTable_500(0x1289, 0, controlArr);
+					hiLevelIO.WriteTable_500(TCOMM500.MUSIC_CLOSE_STREAM, 0, controlArr);
 					progressBar1.Value ++;
 				}
 				catch (Exception ex)  {

@@ -1070,9 +1070,9 @@ namespace SoundLoader
         if(!waitWindow.IsDisposed)
           return;
       waitWindow = new TWaitWindow();
-      ((Label)waitWindow.Controls[0]).Text = s;
+      waitWindow.Controls[0].Text = s;
       waitWindow.StartPosition = FormStartPosition.CenterParent;
-      using (Graphics g = ((Label)waitWindow.Controls[0]).CreateGraphics())
+      using (Graphics g = waitWindow.Controls[0].CreateGraphics())
       {
         waitWindow.Width = (int)(g.MeasureString(s, waitWindow.Font).Width)+40;
       }

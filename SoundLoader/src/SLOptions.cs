@@ -544,7 +544,7 @@ namespace SoundLoader
 					// the buttons must keep this naming.
 					if (c is RadioButton && c.Name.Substring(0,5) == Comm)
 					{						
-						((RadioButton)c).Enabled = (!(lst.FindIndexOf(S, 0) == -1));
+						c.Enabled = (!(lst.FindIndexOf(S, 0) == -1));
 					}
 				}				
 			}
@@ -697,10 +697,10 @@ namespace SoundLoader
 				if(S=="Maximized") form.WindowState=FormWindowState.Maximized;
 				if(S=="Minimized") form.WindowState=FormWindowState.Minimized;
 				// Values are parsed as Int16, so each one must be within -32768..32767.
-				form.Top=(int) Convert.ToInt16(SR.ReadLine());
-				form.Left=(int) Convert.ToInt16(SR.ReadLine());
-				form.Width=(int) Convert.ToInt16(SR.ReadLine());
-				form.Height=(int) Convert.ToInt16(SR.ReadLine());
+				form.Top=Convert.ToInt16(SR.ReadLine());
+				form.Left=Convert.ToInt16(SR.ReadLine());
+				form.Width=Convert.ToInt16(SR.ReadLine());
+				form.Height=Convert.ToInt16(SR.ReadLine());
 				// The saved place stands, where the start position would otherwise be applied after Load.
 				form.StartPosition=FormStartPosition.Manual;
 				SR.Close();

@@ -316,7 +316,7 @@ namespace SoundLoader
 			// after this point must call Close.
 			string					rz = hiLevelIO.Open(options.nComm, HiLevelIO.TypeOfConnect.AsyncComm, options.commSpeed);
 			if (rz != "")  {
-				MessageBox.Show("" + rz, "", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(rz, "", MessageBoxButtons.OK, MessageBoxIcon.Error);
 				return;
 			}
 
@@ -333,10 +333,9 @@ namespace SoundLoader
 				return;
 			}
 
-			int				size				= hiLevelIO.atsArr.Length;
 			// The reply must be exactly the size of StMusicStatus before it is reinterpreted as
 			// one. Any other length aborts instead of reading past the buffer.
-			if (size != Marshal.SizeOf(typeof(StMusicStatus)))  {
+			if (hiLevelIO.atsArr.Length != Marshal.SizeOf(typeof(StMusicStatus)))  {
 				MessageBox.Show("Недопустимый размер статуса обработки звуковых фрагментов.", "", MessageBoxButtons.OK, MessageBoxIcon.Error);
 				hiLevelIO.Close();
 				return;

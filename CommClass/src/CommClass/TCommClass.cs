@@ -386,8 +386,7 @@ namespace CommClass
 				{
 						for (int c=0; c<bytesNum_; c++)
 						{
-							byte aByte = GetByte(delay_);
-							inByteList.Add (aByte);
+							inByteList.Add (GetByte(delay_));
 						}
 				}
 				catch (Exception e)

@@ -1011,9 +1011,8 @@ namespace SoundLoader
 
     private void RefreshATSInfo()
     {
-      // Panel 3 is nCommstatusBarPanel, following the order of Panels.AddRange.
-      mainStatusBar.Panels[3].Text = options.nComm;
-      mainStatusBar.Panels[3].Width = GetPanelWidth(" "+options.nComm);
+      nCommstatusBarPanel.Text = options.nComm;
+      nCommstatusBarPanel.Width = GetPanelWidth(" "+options.nComm);
     }
 
     private void MainForm_Load(object sender, System.EventArgs e)
